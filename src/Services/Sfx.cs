@@ -99,3 +99,5 @@ public static class Sfx
         return ms.ToArray();
     }
 }
+
+public enum Cue { JoinVoice, LeaveVoice, MuteOn, MuteOff, DeafenOn, DeafenOff, PeerJoin, PeerLeave }
