@@ -133,21 +133,16 @@ public sealed class RealtimeClient : IDisposable
                 // rather than waiting out a full interval first.
                 lock (_pollGate) { if (_nudgePending) { _nudgePending = false; _pollCts.Cancel(); } }
                 using var linked = CancellationTokenSource.CreateLinkedTokenSource(ct, _pollCts.Token);
-                // Polls wait 30 s in a room and 270 s in the idle loop.
-                var waitSeconds = ChannelId > 0 ? 30 : 270;
                 Models.PollResult poll;
-                // Voice status rides up on this exact request rather than a second one.
-                var voice = _inVoice
-                    ? new Models.PollVoiceState(_muted, _deafened, _speaking)
-                    : null;
                 try
                 {
-                    poll = await _api.RealtimePollAsync(
+                    // Voice status rides up on this exact request rather than a second one.
+                    poll = await _api.PollAsync(
                         ChannelId,
                         _sinceMsg,
                         _sinceSig,
-                        waitSeconds,
-                        voice,
+                        _inVoice, _muted, _deafened, _speaking,
+                        wait: true,
                         linked.Token);
                     _consecutiveErrors = 0;
                 }
@@ -162,20 +157,20 @@ public sealed class RealtimeClient : IDisposable
                     // The loop itself was cancelled by Stop, so it ends.
                     return;
                 }
-                catch (ApiException ex) when (ex.Code == 408)
+                catch (ApiException ex) when (ex.Status == System.Net.HttpStatusCode.RequestTimeout)
                 {
                     // 408 is the normal end of an empty long poll. It is not counted as an error
                     // and does not show the offline banner.
                     _consecutiveErrors = 0;
                     continue;
                 }
-                catch (ApiException ex) when (ex.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+                catch (ApiException ex) when (ex.Status == System.Net.HttpStatusCode.Unauthorized)
                 {
                     // The UI is told the client is offline, and the loop ends with no retry.
                     _toUi(() => ConnectionChanged?.Invoke(false, ex.Message));
                     return;
                 }
-                catch (ApiException ex) when (ex.Code == 403)
+                catch (ApiException ex) when (ex.Status == System.Net.HttpStatusCode.Forbidden)
                 {
                     // Membership revoked while polling (role change, removal). The chat is
                     // gone, so stop polling.
