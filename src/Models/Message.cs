@@ -8,10 +8,8 @@ public class Message
 {
     [JsonPropertyName("id")] public long Id { get; set; }
     [JsonPropertyName("channel_id")] public int ChannelId { get; set; }
-    [JsonPropertyName("user_id")] public int UserId { get; set; }
     [JsonPropertyName("display_name")] public string DisplayName { get; set; } = "";
     [JsonPropertyName("body")] public string Body { get; set; } = "";
-    [JsonPropertyName("created_at")] public DateTime CreatedAt { get; set; }
     /// <summary>0 when the message has no file.</summary>
     [JsonPropertyName("attachment_id")] public long AttachmentId { get; set; }
     [JsonPropertyName("file_name")] public string? FileName { get; set; }
