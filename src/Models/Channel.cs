@@ -16,5 +16,5 @@ public class Invite
     [JsonPropertyName("email")] public string Email { get; set; } = "";
     /// <summary>Uses left.</summary>
     [JsonPropertyName("uses")] public int Uses { get; set; }
-    [JsonPropertyName("expires_at")] public DateTime ExpiresAt { get; set; }
+    [JsonPropertyName("expires_at")] public DateTimeOffset ExpiresAt { get; set; }
 }
