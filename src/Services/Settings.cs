@@ -98,12 +98,13 @@ public sealed class Settings
     }
 
     private static System.Threading.Timer? _saveTimer;
-    /// <summary>Saves after a small delay so we are not writing on every slider tick.</summary>
+    /// <summary>Saves after a small delay so we are not writing on every slider tick.
+    /// The timer saves Current, so it follows a profile switch.</summary>
     public void Save()
     {
         lock (Gate)
         {
-            _saveTimer ??= new System.Threading.Timer(_ => SaveNow(), null,
+            _saveTimer ??= new System.Threading.Timer(_ => Current.SaveNow(), null,
                 Timeout.Infinite, Timeout.Infinite);
             _saveTimer.Change(800, Timeout.Infinite);
         }

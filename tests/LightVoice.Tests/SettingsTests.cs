@@ -89,6 +89,26 @@ public class SettingsTests
     }
 
     [Fact]
+    public void DelayedSaveAfterProfileSwitchWritesTheNewSettings()
+    {
+        try
+        {
+            LoadFrom("{}").Save();
+            Settings.UseProfile("tests-second");
+            Directory.CreateDirectory(Settings.Folder);
+            File.WriteAllText(FilePath, "{}");
+            var second = Settings.Current;
+            second.DisplayName = "Jüri";
+            second.Save();
+            Thread.Sleep(1500);
+
+            Settings.UseProfile("tests-second");
+            Assert.Equal("Jüri", Settings.Current.DisplayName);
+        }
+        finally { Settings.UseProfile(TestSetup.Profile); }
+    }
+
+    [Fact]
     public void PeerVolumeIsClampedAndDefaultsToFull()
     {
         var s = LoadFrom("{}");
