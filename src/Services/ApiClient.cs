@@ -46,6 +46,7 @@ public sealed class ApiClient
 {
     private readonly HttpClient _http;       // normal calls + blocking polls
     private readonly HttpClient _pollHttp;   // same handler, just its own connection pool
+    private readonly HttpClient _uploadHttp; // uploads: _http's pool, no whole-exchange limit
     /// <summary>
     /// Starts false on every new ApiClient. It is switched on and off only inside SendAsync.
     /// </summary>
@@ -82,6 +83,8 @@ public sealed class ApiClient
         // This timeout covers the whole exchange, because calls read the full body before
         // returning.
         _http = new HttpClient(handler) { Timeout = System.TimeSpan.FromSeconds(25) };
+        // Uploads set their own limit per request, which the 25 s above would cut short.
+        _uploadHttp = new HttpClient(handler) { Timeout = Timeout.InfiniteTimeSpan };
 
         // Long-poll connections get a pool of their own instead of queueing
         // behind requests while they block.
@@ -99,9 +102,9 @@ public sealed class ApiClient
             // Server holds the request ~25-45 s; give it room, surface real hangs.
             Timeout = System.TimeSpan.FromSeconds(70),
         };
-        // Both clients send the same User-Agent and Accept headers, so the server sees polls and
+        // All clients send the same User-Agent and Accept headers, so the server sees polls and
         // normal calls alike.
-        foreach (var client in new[] { _http, _pollHttp })
+        foreach (var client in new[] { _http, _pollHttp, _uploadHttp })
         {
             client.DefaultRequestHeaders.UserAgent.ParseAdd(
                 "LightVoice/" + App.VersionString);
@@ -204,6 +207,7 @@ public sealed class ApiClient
                 var text = await res.Content.ReadAsStringAsync(ct);
                 var status = (int)res.StatusCode;
                 var where = script + "?a=" + action;
+                text = text.TrimStart('\uFEFF', '\u200B').TrimStart();
 
                 // An empty / non-JSON body is almost always a server-side fault
                 // that PHP aborted before it could print an error (a duplicate
@@ -224,7 +228,6 @@ public sealed class ApiClient
                         $"The server returned an empty response (HTTP {status}).");
                 }
 
-                text = text.TrimStart('\uFEFF', '\u200B').TrimStart();
                 if (text[0] == '<')
                 {
                     Log.Warn($"Server returned HTML (HTTP {status}) from {where}");
@@ -490,7 +493,7 @@ public sealed class ApiClient
             // An upload gets its own 5-minute limit on top of the caller's token.
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
             timeout.CancelAfter(System.TimeSpan.FromMinutes(5));
-            res = await _http.SendAsync(req, HttpCompletionOption.ResponseContentRead, timeout.Token);
+            res = await _uploadHttp.SendAsync(req, HttpCompletionOption.ResponseContentRead, timeout.Token);
         }
         catch (TaskCanceledException) when (!ct.IsCancellationRequested)
         {
@@ -504,6 +507,7 @@ public sealed class ApiClient
         {
             var text = await res.Content.ReadAsStringAsync(ct);
             var status = (int)res.StatusCode;
+            text = text.TrimStart('\uFEFF').TrimStart();
 
             if (string.IsNullOrWhiteSpace(text))
             {
@@ -517,7 +521,6 @@ public sealed class ApiClient
                     $"The server aborted the upload (HTTP {status}).");
             }
 
-            text = text.TrimStart('\uFEFF').TrimStart();
             if (text[0] == '<')
             {
                 throw new ApiException("bad_response",
