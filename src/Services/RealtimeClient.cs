@@ -87,6 +87,9 @@ public sealed class RealtimeClient : IDisposable
             _nudgePending = false;
             try { _pollCts?.Cancel(); } catch { }
         }
+        // The cancelled loop is waited for, so it cannot write its cursors, poll source or results
+        // over those of the loop that Start begins next.
+        try { _loopTask?.Wait(); } catch (AggregateException) { }
         _loopCts?.Dispose();
         _loopCts = null;
         _loopTask = null;
@@ -195,15 +198,16 @@ public sealed class RealtimeClient : IDisposable
                 }
 
                 // Each lambda captures this poll, so the UI receives these exact lists even after
-                // the loop moves on.
+                // the loop moves on, unless Stop has ended this loop before they reach the UI.
                 if (poll.Messages.Count > 0)
-                    _toUi(() => MessagesReceived?.Invoke(poll.Messages));
+                    _toUi(() => { if (!ct.IsCancellationRequested) MessagesReceived?.Invoke(poll.Messages); });
                 if (poll.Signals.Count > 0)
-                    _toUi(() => SignalsReceived?.Invoke(poll.Signals));
+                    _toUi(() => { if (!ct.IsCancellationRequested) SignalsReceived?.Invoke(poll.Signals); });
                 // Null Members means the roster was not included. Typing defaults to an empty list
                 // so listeners never see null.
                 if (poll.Members != null)
-                    _toUi(() => RosterUpdated?.Invoke(poll.Members, poll.Typing ?? new List<int>()));
+                    _toUi(() => { if (!ct.IsCancellationRequested)
+                        RosterUpdated?.Invoke(poll.Members, poll.Typing ?? new List<int>()); });
             }
             catch (Exception ex) when (ct.IsCancellationRequested is false)
             {
