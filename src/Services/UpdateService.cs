@@ -166,6 +166,9 @@ public sealed class UpdateService
 
         var sb = new StringBuilder();
         sb.AppendLine("@echo off");
+        // The script is written as UTF-8 (no BOM), so cmd must read it as such, not in the OEM
+        // code page, or paths with non-ASCII characters are garbled.
+        sb.AppendLine("chcp 65001 >nul");
         sb.AppendLine("setlocal");
         sb.AppendLine("rem LightVoice uuenduse paigaldaja - genereeritud automaatselt");
         sb.AppendLine();
