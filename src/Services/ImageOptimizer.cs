@@ -211,10 +211,9 @@ public static class ImageOptimizer
             var source = System.Windows.Clipboard.GetImage();
             if (source == null) return null;
 
-            // The name has one-second resolution, and File.Create overwrites an existing file of
-            // the same name.
+            // The name has millisecond resolution, so a second paste does not overwrite the first.
             var temp = Path.Combine(Path.GetTempPath(),
-                $"lightvoice-paste-{DateTime.Now:yyyyMMdd-HHmmss}.png");
+                $"lightvoice-paste-{DateTime.Now:yyyyMMdd-HHmmss-fff}.png");
             var encoder = new PngBitmapEncoder();
             encoder.Frames.Add(BitmapFrame.Create(source));
             using var stream = File.Create(temp);

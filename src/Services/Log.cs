@@ -19,7 +19,6 @@ public static class Log
     private static readonly Queue<string> Buffer = new();
     private static readonly System.Threading.Timer Flusher;
     private static string? _path;
-    private static bool _failed;
 
     static Log() => Flusher = new System.Threading.Timer(_ => Flush(), null, 2000, 2000);
 
@@ -69,8 +68,6 @@ public static class Log
 
     private static void Write(string level, string msg)
     {
-        // Once a flush has failed, every later message is dropped for the rest of the process.
-        if (_failed) return;
         var line = $"{DateTime.Now:HH:mm:ss.fff} {level} {msg}";
         lock (Gate)
         {
@@ -107,7 +104,17 @@ public static class Log
             foreach (var l in lines) sb.AppendLine(l);
             File.AppendAllText(path, sb.ToString(), Encoding.UTF8);
         }
-        catch { _failed = true; /* logging must never crash the app */ }
+        catch
+        {
+            // Logging must never crash the app. The batch goes back in front of newer lines for
+            // the next flush; Write's bound keeps the buffer small while the disk stays unwritable.
+            lock (Gate)
+            {
+                var newer = Buffer.ToArray();
+                Buffer.Clear();
+                foreach (var l in lines.Concat(newer).TakeLast(2000)) Buffer.Enqueue(l);
+            }
+        }
     }
 
     public static void Shutdown()
