@@ -124,6 +124,9 @@ public sealed class RealtimeClient : IDisposable
 
     private async Task LoopAsync(CancellationToken ct)
     {
+        // A poll's results reach the UI only while this loop has not been stopped.
+        void ToUiWhileRunning(Action action) => _toUi(() => { if (!ct.IsCancellationRequested) action(); });
+
         while (!ct.IsCancellationRequested)
         {
             try
@@ -198,16 +201,15 @@ public sealed class RealtimeClient : IDisposable
                 }
 
                 // Each lambda captures this poll, so the UI receives these exact lists even after
-                // the loop moves on, unless Stop has ended this loop before they reach the UI.
+                // the loop moves on.
                 if (poll.Messages.Count > 0)
-                    _toUi(() => { if (!ct.IsCancellationRequested) MessagesReceived?.Invoke(poll.Messages); });
+                    ToUiWhileRunning(() => MessagesReceived?.Invoke(poll.Messages));
                 if (poll.Signals.Count > 0)
-                    _toUi(() => { if (!ct.IsCancellationRequested) SignalsReceived?.Invoke(poll.Signals); });
+                    ToUiWhileRunning(() => SignalsReceived?.Invoke(poll.Signals));
                 // Null Members means the roster was not included. Typing defaults to an empty list
                 // so listeners never see null.
                 if (poll.Members != null)
-                    _toUi(() => { if (!ct.IsCancellationRequested)
-                        RosterUpdated?.Invoke(poll.Members, poll.Typing ?? new List<int>()); });
+                    ToUiWhileRunning(() => RosterUpdated?.Invoke(poll.Members, poll.Typing ?? new List<int>()));
             }
             catch (Exception ex) when (ct.IsCancellationRequested is false)
             {
