@@ -511,8 +511,8 @@ public sealed class ChatStore
             }
             // Wakes on a change, and every few seconds to see members go offline.
             var slice = Math.Clamp((deadline - DateTime.UtcNow).TotalMilliseconds, 0, 5000);
-            try { await Task.WhenAny(wake, Task.Delay(TimeSpan.FromMilliseconds(slice), aborted)); }
-            catch (OperationCanceledException) { }
+            // WhenAny does not throw when the delay is cancelled by an aborted request.
+            await Task.WhenAny(wake, Task.Delay(TimeSpan.FromMilliseconds(slice), aborted));
             if (aborted.IsCancellationRequested) return Results.Empty;
         }
     }
