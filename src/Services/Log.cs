@@ -22,7 +22,7 @@ public static class Log
 
     static Log() => Flusher = new System.Threading.Timer(_ => Flush(), null, 2000, 2000);
 
-    private static string Path_
+    private static string FilePath
     {
         get
         {
@@ -30,7 +30,7 @@ public static class Log
             if (_path != null) return _path;
             var folder = Settings.Folder;
             Directory.CreateDirectory(folder);
-            _path = System.IO.Path.Combine(folder, "lightvoice.log");
+            _path = Path.Combine(folder, "lightvoice.log");
             return _path;
         }
     }
@@ -90,7 +90,7 @@ public static class Log
         }
         try
         {
-            var path = Path_;
+            var path = FilePath;
             var info = new FileInfo(path);
             // Size is checked before appending, so the live file can exceed 512 KB by one batch.
             // Only one backup (".1") is kept, and it is replaced on each rotation.
@@ -124,5 +124,5 @@ public static class Log
         Flusher.Dispose();
     }
 
-    public static string? LogFilePath => Path_;
+    public static string? LogFilePath => FilePath;
 }
