@@ -13,7 +13,7 @@ public sealed class UpdateService
 {
     private readonly ApiClient _api;
 
-    public LightVoice.Models.UpdateManifest? Available { get; private set; }
+    public UpdateManifest? Available { get; private set; }
 
     public UpdateService(ApiClient api) { _api = api; }
 
@@ -36,7 +36,7 @@ public sealed class UpdateService
             return null;
         }
 
-        var current = App.CurrentVersion!;
+        var current = App.CurrentVersion;
         if (remote <= current)
         {
             Log.Info($"No update available (server {remote}, current {current})");
