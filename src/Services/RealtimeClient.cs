@@ -194,7 +194,7 @@ public sealed class RealtimeClient : IDisposable
                 _sinceSig = Math.Max(_sinceSig, poll.SigSeq);
 
                 // Mark online once per outage so the banner appears only when state changes.
-                if (_connected == false)
+                if (!_connected)
                 {
                     _connected = true;
                     _toUi(() => ConnectionChanged?.Invoke(true, null));
@@ -211,7 +211,7 @@ public sealed class RealtimeClient : IDisposable
                 if (poll.Members != null)
                     ToUiWhileRunning(() => RosterUpdated?.Invoke(poll.Members, poll.Typing ?? new List<int>()));
             }
-            catch (Exception ex) when (ct.IsCancellationRequested is false)
+            catch (Exception ex) when (!ct.IsCancellationRequested)
             {
                 // This catches failures outside the request itself, such as in dispatching to the
                 // UI. These back off like poll errors.
