@@ -45,6 +45,4 @@ public sealed class ProgressStreamContent : HttpContent
         length = _length;
         return _length >= 0;
     }
-
-    protected override void Dispose(bool disposing) => base.Dispose(disposing);
 }
