@@ -87,8 +87,7 @@ public partial class App : Application
     {
         get
         {
-            var app = Current;
-            return app?.Windows.OfType<MainWindow>().FirstOrDefault();
+            return Current?.Windows.OfType<MainWindow>().FirstOrDefault();
         }
     }
 
