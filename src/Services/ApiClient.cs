@@ -18,11 +18,11 @@ namespace LightVoice.Services;
 /// </summary>
 public class ApiException : System.Exception
 {
+    public string Code { get; }
     /// <summary>
     /// Status is filled only for server-sent ok:false replies raised from SendAsync. It is null for
     /// network, timeout, parse and upload failures.
     /// </summary>
-    public string Code { get; }
     public HttpStatusCode? Status { get; }
 
     public ApiException(string code, string message, HttpStatusCode? status = null)
