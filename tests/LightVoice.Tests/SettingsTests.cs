@@ -8,17 +8,18 @@ public class SettingsTests
     private static string FilePath => Path.Combine(Settings.Folder, "settings.json");
 
     /// <summary>Drops the cached settings so the next read loads settings.json again.</summary>
-    private static Settings Reload()
+    private static Settings Reload(string profile = TestSetup.Profile)
     {
-        Settings.UseProfile(TestSetup.Profile);
+        Settings.UseProfile(profile);
         return Settings.Current;
     }
 
-    private static Settings LoadFrom(string json)
+    private static Settings LoadFrom(string json, string profile = TestSetup.Profile)
     {
+        Settings.UseProfile(profile);
         Directory.CreateDirectory(Settings.Folder);
         File.WriteAllText(FilePath, json);
-        return Reload();
+        return Reload(profile);
     }
 
     [Fact]
@@ -94,16 +95,12 @@ public class SettingsTests
         try
         {
             LoadFrom("{}").Save();
-            Settings.UseProfile("tests-second");
-            Directory.CreateDirectory(Settings.Folder);
-            File.WriteAllText(FilePath, "{}");
-            var second = Settings.Current;
+            var second = LoadFrom("{}", "tests-second");
             second.DisplayName = "Jüri";
             second.Save();
             Thread.Sleep(1500);
 
-            Settings.UseProfile("tests-second");
-            Assert.Equal("Jüri", Settings.Current.DisplayName);
+            Assert.Equal("Jüri", Reload("tests-second").DisplayName);
         }
         finally { Settings.UseProfile(TestSetup.Profile); }
     }
