@@ -15,6 +15,7 @@ namespace LightVoice.Services;
 public static class Log
 {
     private const long MaxBytes = 512 * 1024;
+    private const int MaxBufferedLines = 2000;
     private static readonly object Gate = new();
     private static readonly Queue<string> Buffer = new();
     private static readonly System.Threading.Timer Flusher;
@@ -73,7 +74,7 @@ public static class Log
         {
             Buffer.Enqueue(line);
             // Bound memory if the disk is unwritable and the timer has nowhere to send to.
-            while (Buffer.Count > 2000) Buffer.Dequeue();
+            while (Buffer.Count > MaxBufferedLines) Buffer.Dequeue();
         }
     }
 
@@ -112,7 +113,7 @@ public static class Log
             {
                 var newer = Buffer.ToArray();
                 Buffer.Clear();
-                foreach (var l in lines.Concat(newer).TakeLast(2000)) Buffer.Enqueue(l);
+                foreach (var l in lines.Concat(newer).TakeLast(MaxBufferedLines)) Buffer.Enqueue(l);
             }
         }
     }
